@@ -1,0 +1,108 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using ZipFunc;
+
+namespace BackupApp
+{
+    class Program
+    {
+        private static string m_BackupPath;
+
+        static void Main(string[] args)
+        {
+            // args[0] is the build output folder and is required; with no arguments this line
+            // throws before anything else runs.
+            DirectoryInfo DirInfo = new DirectoryInfo(args[0]);
+            IniFunc.Ini ini = new IniFunc.Ini(AppDomain.CurrentDomain.BaseDirectory + "BackupApp.ini");
+            bool bCheckVer = false;
+            // Any positive second argument names the folder by ProductName instead of
+            // ProductVersion; a non-numeric value throws here.
+            if (args.Length > 1 && int.Parse(args[1]) > 0)
+                bCheckVer = true;
+            m_BackupPath = ini.Read("BOOT", "BackupPath", "");
+            if (m_BackupPath == "")
+            {
+                Console.WriteLine("No Backup Path!");
+                return;
+            }
+            // Strips one trailing backslash so the "\\" joins below do not produce a doubled
+            // separator.
+            if (m_BackupPath.LastIndexOf("\\") == m_BackupPath.Length - 1)
+            {
+                m_BackupPath = m_BackupPath.Remove(m_BackupPath.Length - 1);
+            }
+            if (!DirInfo.Exists)
+                return;
+
+            foreach (FileInfo fileInfo in DirInfo.GetFiles("*.exe"))
+            {
+                try
+                {
+                    // Only executables whose full path contains "\Release" are backed up, so Debug
+                    // output in the same folder is skipped.
+                    if (!fileInfo.FullName.Contains(@"\Release"))
+                        continue;
+
+                    System.Diagnostics.FileVersionInfo fileVerInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(fileInfo.FullName);
+                    string strProdVer = fileVerInfo.ProductVersion;
+                    string strProdName = fileVerInfo.ProductName;
+
+                    string backupDir = "";
+                    if(bCheckVer)
+                        backupDir = m_BackupPath + "\\" + fileInfo.Name.Replace(".exe", "") + "\\" + strProdName;
+                    else
+                        backupDir = m_BackupPath + "\\" + fileInfo.Name.Replace(".exe", "") + "\\" + strProdVer;
+
+                    string strDestPath;
+                    // An existing folder for this name and version means it was already backed up;
+                    // it is skipped rather than overwritten.
+                    if (Directory.Exists(backupDir))
+                        continue;
+
+                    Directory.CreateDirectory(backupDir);
+
+                    strDestPath = backupDir + "\\" + fileInfo.Name;
+                    fileInfo.CopyTo(strDestPath);
+
+                    // Replace acts on every ".exe" in the path, not just the extension, so a
+                    // folder name holding ".exe" changes too.
+                    string srcPDB = fileInfo.FullName.Replace(".exe", ".pdb");
+                    if(File.Exists(srcPDB))
+                        File.Copy(srcPDB, strDestPath.Replace(".exe", ".pdb"));
+                    FileStream fs = new FileStream(backupDir + "\\Source Path.txt", FileMode.Create);
+                    StreamWriter sw = new StreamWriter(fs);
+                    // Walks upward from the output folder to the first parent holding a .sln file,
+                    // so the backup records which solution built it.
+                    DirectoryInfo slnDir = FindSlnDir(DirInfo);
+                    sw.Write(slnDir.FullName);
+                    sw.Close();
+
+                    // Archieve File
+                    Zip.ZipDir(backupDir, 5, true);
+                }
+                catch (System.Exception e)
+                {
+                    Console.WriteLine(e.Message);
+                }
+            }
+            return;
+        }
+
+        /// <summary>
+        /// Starts at the parent, never Dir itself; if no ancestor has a .sln, Parent eventually
+        /// becomes null and this throws.
+        /// </summary>
+        static DirectoryInfo FindSlnDir(DirectoryInfo Dir)
+        {
+            DirectoryInfo parent = Dir.Parent;
+            foreach (FileInfo file in parent.GetFiles())
+            {
+                // Contains rather than equality, so any extension containing "sln" also counts.
+                if (file.Extension.Contains("sln"))
+                    return parent;
+            }
+            return FindSlnDir(parent);
+        }
+    }
+}
