@@ -86,10 +86,10 @@ namespace AutoDumpAnalysis
                     {
                         foreach (string strPath in m_arraySourcePath)
                         {
-                            // Only today's folder is scanned (<source>\<country>\<yyyy>\<MM-dd>),
+                            // Only today's folder is scanned (<source>/<country>/<yyyy>/<MM-dd>),
                             // so archives left in an earlier day's folder are not picked up after
                             // the date changes.
-                            DirectoryInfo Current_DI = new DirectoryInfo(strPath + "\\" + strCountry + "\\" + DateTime.Now.ToString("yyyy") + "\\" + DateTime.Now.ToString("MM-dd"));
+                            DirectoryInfo Current_DI = new DirectoryInfo(strPath + Path.DirectorySeparatorChar + strCountry + Path.DirectorySeparatorChar + DateTime.Now.ToString("yyyy") + Path.DirectorySeparatorChar + DateTime.Now.ToString("MM-dd"));
                             if (!Current_DI.Exists)
                             {
                                 Console.WriteLine("{0} does not exist!", Current_DI.FullName);
@@ -165,7 +165,7 @@ namespace AutoDumpAnalysis
                             }
 
                             //Clean temporariness that have been created more than one month.
-                            string strTemporarinessPath = string.Format(@"{0}\__Results\_Temporariness", strPath + "\\" + strCountry);
+                            string strTemporarinessPath = string.Format(@"{0}\__Results\_Temporariness".Replace('\\', Path.DirectorySeparatorChar), strPath + Path.DirectorySeparatorChar + strCountry);
                             if (Directory.Exists(strTemporarinessPath))
                             {
                                 string[] arrayDirCreationPath = Directory.GetDirectories(strTemporarinessPath);
@@ -174,7 +174,7 @@ namespace AutoDumpAnalysis
                                     // The first 10 characters of each folder name must parse as a
                                     // date, such as yyyy-MM-dd. A shorter name or an unparsable
                                     // date throws into the catch below.
-                                    string strCreationTime = strDirCreationPath.Substring(strDirCreationPath.LastIndexOf('\\') + 1, 10);
+                                    string strCreationTime = strDirCreationPath.Substring(strDirCreationPath.LastIndexOf(Path.DirectorySeparatorChar) + 1, 10);
                                     DateTime dtCreationTime = DateTime.Parse(strCreationTime);
                                     // Deleted only when the folder's date plus one month falls
                                     // strictly before today.
@@ -237,7 +237,7 @@ namespace AutoDumpAnalysis
         {
             // A relative path, so the log folder is resolved against the current working
             // directory, not the executable's folder.
-            string strPath = string.Format("{0:yyyy}\\{0:MM-dd}", DateTime.Now);
+            string strPath = string.Format("{0:yyyy}{1}{0:MM-dd}", DateTime.Now, Path.DirectorySeparatorChar);
             string strLogName = "AnalysisError.log";
             try
             {
@@ -248,7 +248,7 @@ namespace AutoDumpAnalysis
                 {
                     Directory.CreateDirectory(strPath);
                 }
-                strLogName = strPath + "\\" + strLogName;
+                strLogName = strPath + Path.DirectorySeparatorChar + strLogName;
                 using (FileStream file = new FileStream(strLogName, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
                 {
                     StreamWriter sw = new StreamWriter(file);

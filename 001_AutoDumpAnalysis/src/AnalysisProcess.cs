@@ -28,7 +28,7 @@ namespace AutoDumpAnalysis
             m_iBeginVersion = iBeginVersion;
             m_SourcePath = strSource;
             m_Country = strCountry;
-            m_strDumpDir = AppDomain.CurrentDomain.BaseDirectory + "Temp\\Dump\\" + m_ZipFile.Name.Remove(m_ZipFile.Name.IndexOf('.'));
+            m_strDumpDir = AppDomain.CurrentDomain.BaseDirectory + "Temp" + Path.DirectorySeparatorChar + "Dump" + Path.DirectorySeparatorChar + m_ZipFile.Name.Remove(m_ZipFile.Name.IndexOf('.'));
             m_strDumpFile = "";
             m_iSave = 0;
             m_bIsAnalyzed = false;
@@ -44,7 +44,7 @@ namespace AutoDumpAnalysis
                     int iVersion = Int32.Parse(strVersion);
                     if (iVersion < m_iBeginVersion)
                     {
-                        m_ZipFile.CopyTo(m_ZipFile.Directory.FullName + "\\Filter_" + DateTime.Now.ToString("yyMMddHHmmss") + "_" + m_ZipFile.Name, true);
+                        m_ZipFile.CopyTo(m_ZipFile.Directory.FullName + Path.DirectorySeparatorChar + "Filter_" + DateTime.Now.ToString("yyMMddHHmmss") + "_" + m_ZipFile.Name, true);
                         m_ZipFile.Delete();
                         return;
                     }
@@ -55,7 +55,7 @@ namespace AutoDumpAnalysis
                 if (DBExistCount("[CrashLog]", strCondition) > 0)
                 {
                     Log.AddMessage(string.Format("{0} Downloading Repeatedly", m_ZipFile.Name));
-                    m_ZipFile.CopyTo(m_ZipFile.Directory.FullName + "\\Filter_Repeated_" + DateTime.Now.ToString("yyMMddHHmmss") + "_" + m_ZipFile.Name, true);
+                    m_ZipFile.CopyTo(m_ZipFile.Directory.FullName + Path.DirectorySeparatorChar + "Filter_Repeated_" + DateTime.Now.ToString("yyMMddHHmmss") + "_" + m_ZipFile.Name, true);
                     m_ZipFile.Delete();
                     return;
                 }
@@ -65,7 +65,7 @@ namespace AutoDumpAnalysis
                 string strBinaryBackupPath = SearchBinaryBackup();
                 if (strBinaryBackupPath == "")
                 {
-                    m_ZipFile.CopyTo(m_ZipFile.Directory.FullName + "\\Filter_NoSymbols_" + m_ZipFile.Name, true);
+                    m_ZipFile.CopyTo(m_ZipFile.Directory.FullName + Path.DirectorySeparatorChar + "Filter_NoSymbols_" + m_ZipFile.Name, true);
                     m_ZipFile.Delete();
                     Log.AddMessage(string.Format("Search Binary Error {0}", "Filter_NoSymbols_" + m_ZipFile.Name));
                     return;
@@ -142,7 +142,7 @@ namespace AutoDumpAnalysis
                     Result.FuncName = Result.FuncName.Replace("\n", Environment.NewLine);
                     Result.FuncLine = Result.FuncLine.Replace("\n", Environment.NewLine);
 
-                    string SavePath = ProcessZipFile(m_ZipFile, Result, HashCode_Last, m_SourcePath + "\\" + m_Country);
+                    string SavePath = ProcessZipFile(m_ZipFile, Result, HashCode_Last, m_SourcePath + Path.DirectorySeparatorChar + m_Country);
                     string slnPath = GetSlnPath(strBinaryBackupPath);
 
                     WriteCrashLog(HashCode_Last, 0, SavePath);
@@ -198,7 +198,7 @@ namespace AutoDumpAnalysis
                     }
                     strCondition = "";
 
-                    Array.ForEach(Directory.GetDirectories(m_strDumpDir.Remove(m_strDumpDir.LastIndexOf('\\'))), (delegate(string strDir) { Directory.Delete(strDir, true); }));
+                    Array.ForEach(Directory.GetDirectories(m_strDumpDir.Remove(m_strDumpDir.LastIndexOf(Path.DirectorySeparatorChar))), (delegate(string strDir) { Directory.Delete(strDir, true); }));
 
                     Console.WriteLine("Finish,Run Next\r\n");
                 }
@@ -238,7 +238,7 @@ namespace AutoDumpAnalysis
                 {
                     m_ZipFile.Delete();
                 }
-                Array.ForEach(Directory.GetDirectories(m_strDumpDir.Remove(m_strDumpDir.LastIndexOf('\\'))), (delegate(string strDir) { Directory.Delete(strDir, true); }));
+                Array.ForEach(Directory.GetDirectories(m_strDumpDir.Remove(m_strDumpDir.LastIndexOf(Path.DirectorySeparatorChar))), (delegate(string strDir) { Directory.Delete(strDir, true); }));
                 Log.Flush();
                 m_ZipFile = null;
                 m_SqlCli = null;
@@ -261,7 +261,7 @@ namespace AutoDumpAnalysis
             string strVersion = "";
             string strClient = "";
             string strResult = "";
-            string strLocalPath = AppDomain.CurrentDomain.BaseDirectory + "Temp\\Binary";
+            string strLocalPath = AppDomain.CurrentDomain.BaseDirectory + "Temp" + Path.DirectorySeparatorChar + "Binary";
 
             AnalysisClass.m_strFilterKey = "";
 
@@ -316,7 +316,7 @@ namespace AutoDumpAnalysis
                             if (fileinf.Name.Contains(strVersion))
                             {
                                 ZipFunc.Zip.UnZip(fileinf.FullName, strLocalPath);
-                                strResult = strLocalPath + "\\" + fileinf.Name.Remove(fileinf.Name.LastIndexOf("."));
+                                strResult = strLocalPath + Path.DirectorySeparatorChar + fileinf.Name.Remove(fileinf.Name.LastIndexOf("."));
                                 strLocalVers = Directory.GetDirectories(strLocalPath);
                                 Array.Sort(strLocalVers, new DirDateModifyCompare());
                                 Array.Reverse(strLocalVers);
@@ -350,7 +350,7 @@ namespace AutoDumpAnalysis
                             {
                                 Process proc = new Process();
                                 proc.StartInfo.FileName = strBackupApp;
-                                proc.StartInfo.Arguments = strBackupPath;
+                                proc.StartInfo.Arguments = strClient == "Client" ? strBackupPath + " 1" : strBackupPath; // 1: the client's backup is named by ProductName
 
                                 Console.WriteLine("Backup Binary");
                                 proc.Start();
@@ -426,14 +426,14 @@ namespace AutoDumpAnalysis
             string strResultPath = "";
             if (Result.FuncLine == string.Empty && Result.FuncName.IndexOf(AnalysisClass.m_strFilterKey, StringComparison.OrdinalIgnoreCase) < 0)
             {
-                strResultPath = string.Format(@"{0}\__Results\{1}_{2}\Ignore\{3}", strPath, m_arraySplitZipName[1], m_arraySplitZipName[2], HashCode_Last);
+                strResultPath = string.Format(@"{0}\__Results\{1}_{2}\Ignore\{3}".Replace('\\', Path.DirectorySeparatorChar), strPath, m_arraySplitZipName[1], m_arraySplitZipName[2], HashCode_Last);
             }
             else
             {
-                strResultPath = string.Format(@"{0}\__Results\{1}_{2}\{3}", strPath, m_arraySplitZipName[1], m_arraySplitZipName[2], HashCode_Last);
+                strResultPath = string.Format(@"{0}\__Results\{1}_{2}\{3}".Replace('\\', Path.DirectorySeparatorChar), strPath, m_arraySplitZipName[1], m_arraySplitZipName[2], HashCode_Last);
             }
 
-            string strStoreDumpPath = strResultPath + "\\" + ZipFile.Name;
+            string strStoreDumpPath = strResultPath + Path.DirectorySeparatorChar + ZipFile.Name;
 
             Console.WriteLine("Process File Name : {0}", ZipFile.Name);
 
@@ -457,8 +457,8 @@ namespace AutoDumpAnalysis
                     }
                     else
                     {
-                        strResultPath = string.Format(@"{0}\__Results\_Temporariness\{1}\{2}_{3}\{4}", strPath, DateTime.Now.ToString("yyyy-MM-dd"), m_arraySplitZipName[1], m_arraySplitZipName[2], HashCode_Last);
-                        strStoreDumpPath = strResultPath + "\\" + ZipFile.Name;
+                        strResultPath = string.Format(@"{0}\__Results\_Temporariness\{1}\{2}_{3}\{4}".Replace('\\', Path.DirectorySeparatorChar), strPath, DateTime.Now.ToString("yyyy-MM-dd"), m_arraySplitZipName[1], m_arraySplitZipName[2], HashCode_Last);
+                        strStoreDumpPath = strResultPath + Path.DirectorySeparatorChar + ZipFile.Name;
 
                         if (!Directory.Exists(strResultPath))
                         {
@@ -470,7 +470,7 @@ namespace AutoDumpAnalysis
                     }
                 }
 
-                string strResultPath_Log = strResultPath + "\\Analysis Result.txt";
+                string strResultPath_Log = strResultPath + Path.DirectorySeparatorChar + "Analysis Result.txt";
                 if (!File.Exists(strResultPath_Log))
                 {
                     using (FileStream fileStr = new FileStream(strResultPath_Log, FileMode.Create))
@@ -495,7 +495,7 @@ namespace AutoDumpAnalysis
             string strResultPath = "";
             try
             {
-                string strSlnPath = SymbolsPath + "\\Source Path.txt";
+                string strSlnPath = SymbolsPath + Path.DirectorySeparatorChar + "Source Path.txt";
                 if (File.Exists(strSlnPath))
                 {
                     FileStream FileStr = new FileStream(strSlnPath, FileMode.Open);

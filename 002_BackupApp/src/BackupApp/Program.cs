@@ -26,9 +26,9 @@ namespace BackupApp
                 Console.WriteLine("No Backup Path!");
                 return;
             }
-            // Strips one trailing backslash so the "\\" joins below do not produce a doubled
+            // Strips one trailing separator so the separator joins below do not produce a doubled
             // separator.
-            if (m_BackupPath.LastIndexOf("\\") == m_BackupPath.Length - 1)
+            if (m_BackupPath.LastIndexOf(Path.DirectorySeparatorChar) == m_BackupPath.Length - 1)
             {
                 m_BackupPath = m_BackupPath.Remove(m_BackupPath.Length - 1);
             }
@@ -39,9 +39,9 @@ namespace BackupApp
             {
                 try
                 {
-                    // Only executables whose full path contains "\Release" are backed up, so Debug
-                    // output in the same folder is skipped.
-                    if (!fileInfo.FullName.Contains(@"\Release"))
+                    // Only executables whose full path contains "<separator>Release" are backed up,
+                    // so Debug output in the same folder is skipped.
+                    if (!fileInfo.FullName.Contains(Path.DirectorySeparatorChar + "Release"))
                         continue;
 
                     System.Diagnostics.FileVersionInfo fileVerInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(fileInfo.FullName);
@@ -50,9 +50,9 @@ namespace BackupApp
 
                     string backupDir = "";
                     if(bCheckVer)
-                        backupDir = m_BackupPath + "\\" + fileInfo.Name.Replace(".exe", "") + "\\" + strProdName;
+                        backupDir = m_BackupPath + Path.DirectorySeparatorChar + fileInfo.Name.Replace(".exe", "") + Path.DirectorySeparatorChar + strProdName;
                     else
-                        backupDir = m_BackupPath + "\\" + fileInfo.Name.Replace(".exe", "") + "\\" + strProdVer;
+                        backupDir = m_BackupPath + Path.DirectorySeparatorChar + fileInfo.Name.Replace(".exe", "") + Path.DirectorySeparatorChar + strProdVer;
 
                     string strDestPath;
                     // An existing folder for this name and version means it was already backed up;
@@ -62,7 +62,7 @@ namespace BackupApp
 
                     Directory.CreateDirectory(backupDir);
 
-                    strDestPath = backupDir + "\\" + fileInfo.Name;
+                    strDestPath = backupDir + Path.DirectorySeparatorChar + fileInfo.Name;
                     fileInfo.CopyTo(strDestPath);
 
                     // Replace acts on every ".exe" in the path, not just the extension, so a
@@ -70,7 +70,7 @@ namespace BackupApp
                     string srcPDB = fileInfo.FullName.Replace(".exe", ".pdb");
                     if(File.Exists(srcPDB))
                         File.Copy(srcPDB, strDestPath.Replace(".exe", ".pdb"));
-                    FileStream fs = new FileStream(backupDir + "\\Source Path.txt", FileMode.Create);
+                    FileStream fs = new FileStream(backupDir + Path.DirectorySeparatorChar + "Source Path.txt", FileMode.Create);
                     StreamWriter sw = new StreamWriter(fs);
                     // Walks upward from the output folder to the first parent holding a .sln file,
                     // so the backup records which solution built it.

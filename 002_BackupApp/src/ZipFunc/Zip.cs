@@ -215,7 +215,7 @@ namespace ZipFunc
                     // directly in DestDir and can collide.
                     string directoryName = Path.GetFileName(theEntry.Name);
 
-                    string fileName = DestDir + "\\" + directoryName;
+                    string fileName = DestDir + Path.DirectorySeparatorChar + directoryName;
 
                     // With overwrite off, existing files are skipped and their entry data is left
                     // unread; GetNextEntry moves past it.

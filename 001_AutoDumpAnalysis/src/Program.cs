@@ -1,0 +1,11 @@
+namespace AutoDumpAnalysis
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            AnalysisClass analysis = new AnalysisClass();
+            analysis.Analysis();
+        }
+    }
+}
