@@ -26,7 +26,7 @@ namespace Security.Tests
 
         public readonly string Root = Path.Combine(Path.GetTempPath(), "security-tests-" + Guid.NewGuid().ToString("N"));
         public readonly string AppDir;
-        public string ConnectionString;
+        public string Server;
         private Process m_sqlServer;
 
         public Harness(string strProgramDir)
@@ -49,10 +49,10 @@ namespace Security.Tests
             probe.Stop();
             h.m_sqlServer = Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SqlServer.exe"), iPort + " db.sqlite", h.Root);
             Assert.StartsWith("Listening", h.m_sqlServer.StandardOutput.ReadLine());
-            h.ConnectionString = "Data Source=127.0.0.1," + iPort + ";User ID=sa;Password=sa";
+            h.Server = "127.0.0.1," + iPort;
             File.WriteAllText(Path.Combine(h.AppDir, "AutoDumpAnalysis.ini"), string.Format(
                 "[Crash]\nSourcePath=Crash\nCountries={0}\nMaxProcessTimes={1}\n[Symbols]\nBinarySource=Builds\nBinaryPath=Backup\nBeginVersion=1.0.0\n" +
-                "[Database]\nDBServerIP=127.0.0.1,{2}\nUserName=sa\nPassword=sa\nDBName=CrashDB\n", strCountries, iMaxProcessTimes, iPort));
+                "[Database]\nDBServerIP={2}\nUserName=sa\nPassword=sa\nDBName=CrashDB\n", strCountries, iMaxProcessTimes, h.Server));
             Directory.CreateDirectory(Path.Combine(h.Root, "Backup"));
             Directory.CreateDirectory(Path.Combine(h.Root, "Builds"));
             return h;
@@ -83,7 +83,7 @@ namespace Security.Tests
         {
             StringBuilder sbOutput = new StringBuilder();
             using (Process proc = Start(Path.Combine(AppDir, "AutoDumpAnalysis.exe"), "", Root))
-            using (new System.Threading.Timer(_ => proc.Kill(), null, 120000, System.Threading.Timeout.Infinite))
+            using (new System.Threading.Timer(_ => proc.Kill(), null, 60000, System.Threading.Timeout.Infinite))
             {
                 int iRounds = 0;
                 string strLine;
@@ -127,17 +127,31 @@ namespace Security.Tests
         {
             string strSln = Directory.CreateDirectory(Path.Combine(strParent, "Sol")).FullName;
             File.WriteAllText(Path.Combine(strSln, "Sol.sln"), "");
-            string strRelease = Directory.CreateDirectory(Path.Combine(strSln, strExeName, "bin", "Release")).FullName;
+            return CopySelf(Path.Combine(strSln, strExeName, "bin", "Release"), strExeName);
+        }
+
+        /// <summary>A backup as BackupApp leaves it: BinaryPath/exe name/version.zip.</summary>
+        public void MakeBackup(string strExeName, string strSourcePath)
+        {
+            string strDir = CopySelf(In("Backup", strExeName, Version), strExeName);
+            File.WriteAllText(Path.Combine(strDir, "Source Path.txt"), strSourcePath);
+            ZipFile.CreateFromDirectory(strDir, strDir + ".zip", CompressionLevel.Fastest, true);
+            Directory.Delete(strDir, true);
+        }
+
+        private static string CopySelf(string strDir, string strExeName)
+        {
             string strSelf = typeof(Harness).Assembly.Location;
-            File.Copy(strSelf, Path.Combine(strRelease, strExeName + ".exe"));
-            File.Copy(Path.ChangeExtension(strSelf, ".pdb"), Path.Combine(strRelease, strExeName + ".pdb"));
-            return strRelease;
+            Directory.CreateDirectory(strDir);
+            File.Copy(strSelf, Path.Combine(strDir, strExeName + ".exe"));
+            File.Copy(Path.ChangeExtension(strSelf, ".pdb"), Path.Combine(strDir, strExeName + ".pdb"));
+            return strDir;
         }
 
         public List<object[]> Query(string strSql, params SqlParameter[] parameters)
         {
             List<object[]> rows = new List<object[]>();
-            using (SqlConnection conn = new SqlConnection(ConnectionString))
+            using (SqlConnection conn = new SqlConnection("Data Source=" + Server + ";User ID=sa;Password=sa"))
             using (SqlCommand cmd = new SqlCommand(strSql, conn))
             {
                 cmd.Parameters.AddRange(parameters);
@@ -160,7 +174,7 @@ namespace Security.Tests
             Query(@"INSERT INTO [CrashDB].[dbo].[CrashLog] ([FileName], [HashCode], [Country], [Type], [ProductVersion], [ProductName],
                     [MacAddress], [SavePath], [IsSave], [ProducesTime], [AnalysisTime], [FileStatus])
                     VALUES (@name, @zero, @country, @text, @text, @text, @text, @text, @zero, @time, @time, @status)",
-                new SqlParameter("@name", strFileName), new SqlParameter("@zero", 0), new SqlParameter("@country", strCountry),
+                new SqlParameter("@name", strFileName), new SqlParameter("@zero", (object)0), new SqlParameter("@country", strCountry),
                 new SqlParameter("@text", "GameServer"), new SqlParameter("@time", "2026/12/13 10:00:00"), new SqlParameter("@status", iFileStatus));
         }
 
