@@ -93,7 +93,7 @@ namespace Security.Tests
                         break;
                     sbOutput.AppendLine(strLine);
                 }
-                if (!proc.HasExited)
+                if (iRounds == 2 && !proc.HasExited)
                     proc.Kill();
                 proc.WaitForExit();
                 Assert.True(iRounds == 2, "The round did not end:\n" + sbOutput);

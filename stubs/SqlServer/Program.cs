@@ -53,6 +53,7 @@ namespace SqlServer
         private static void Serve(TcpClient client)
         {
             using (client)
+            try
             {
                 NetworkStream stream = client.GetStream();
                 byte type;
@@ -71,6 +72,10 @@ namespace SqlServer
                     else if (type == 0x03) // RPC
                         Send(stream, Rpc(msg));
                 }
+            }
+            catch (IOException)
+            {
+                // the client went away
             }
         }
 
@@ -140,11 +145,18 @@ namespace SqlServer
                 return Error("Only sp_executesql is served", 0xFE);
             pos += 6;
             List<SqliteParameter> parameters = new List<SqliteParameter>();
-            while (pos < msg.Length)
+            try
             {
-                string strName = Encoding.Unicode.GetString(msg, pos + 1, msg[pos] * 2);
-                pos += 1 + msg[pos] * 2 + 1;
-                parameters.Add(new SqliteParameter(strName, ReadValue(msg, ref pos)));
+                while (pos < msg.Length)
+                {
+                    string strName = Encoding.Unicode.GetString(msg, pos + 1, msg[pos] * 2);
+                    pos += 1 + msg[pos] * 2 + 1;
+                    parameters.Add(new SqliteParameter(strName, ReadValue(msg, ref pos)));
+                }
+            }
+            catch (NotSupportedException ex)
+            {
+                return Error(ex.Message, 0xFE);
             }
             if (parameters.Count < 2)
                 return Error("sp_executesql takes a statement", 0xFE);
