@@ -29,6 +29,7 @@ namespace Security.Tests
         public string Server;
         private Process m_sqlServer;
 
+        /// <summary>Copies the built program's folder, but not a binary cache that a run by hand left in it.</summary>
         public Harness(string strProgramDir)
         {
             AppDir = Path.Combine(Root, "app");
@@ -181,7 +182,7 @@ namespace Security.Tests
         private static void CopyDir(string strFrom, string strTo)
         {
             Directory.CreateDirectory(strTo);
-            foreach (string strDir in Directory.GetDirectories(strFrom))
+            foreach (string strDir in Directory.GetDirectories(strFrom).Where(d => !d.EndsWith("Temp" + Path.DirectorySeparatorChar + "Binary")))
                 CopyDir(strDir, Path.Combine(strTo, Path.GetFileName(strDir)));
             foreach (string strFile in Directory.GetFiles(strFrom))
                 File.Copy(strFile, Path.Combine(strTo, Path.GetFileName(strFile)));

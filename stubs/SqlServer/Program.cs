@@ -9,6 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -255,14 +256,9 @@ namespace SqlServer
             w.UShort(names.Count);
             for (int i = 0; i < names.Count; i++)
             {
-                intSize[i] = 4;
-                foreach (object[] row in rows)
-                {
-                    if (row[i] is long && ((long)row[i] < int.MinValue || (long)row[i] > int.MaxValue))
-                        intSize[i] = Math.Max(intSize[i], 8);
-                    else if (!(row[i] is long) && row[i] != null)
-                        intSize[i] = 0;
-                }
+                bool bText = rows.Any(r => r[i] != null && !(r[i] is long));
+                bool bBig = rows.Any(r => r[i] is long && ((long)r[i] < int.MinValue || (long)r[i] > int.MaxValue));
+                intSize[i] = bText ? 0 : (bBig ? 8 : 4);
                 w.Bytes(new byte[] { 0, 0, 0, 0, 0x01, 0 }); // user type, flags: nullable
                 if (intSize[i] > 0)
                     w.Bytes(new byte[] { 0x26, (byte)intSize[i] });
