@@ -77,7 +77,7 @@ namespace Security.Tests
             {
                 using (Harness h = Harness.AutoDumpAnalysis())
                 {
-                    h.MakeBuild(h.In("Builds"), archive.Item1);
+                    h.MakeBuild(archive.Item1);
                     h.MakeArchive("KR", archive.Item2, archive.Item1 + "!CGame::Run+0x2a [c:\\src\\game.cpp @ 7]\n");
 
                     h.RunRound();

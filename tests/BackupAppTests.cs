@@ -12,7 +12,7 @@ namespace Security.Tests
         {
             using (Harness h = new Harness("BackupAppDir"))
             {
-                string strRelease = h.MakeBuild(h.In("Builds"), "App");
+                string strRelease = h.MakeBuild("App");
                 string strDebug = Directory.CreateDirectory(h.In("Builds", "Sol", "App", "bin", "Debug")).FullName;
                 File.Copy(Path.Combine(strRelease, "App.exe"), Path.Combine(strDebug, "Tool.exe"));
 
@@ -37,8 +37,8 @@ namespace Security.Tests
         {
             using (Harness h = new Harness("BackupAppDir"))
             {
-                string strApp = h.MakeBuild(h.In("Builds"), "App");
-                string strClient = h.MakeBuild(h.In("Builds"), "Client");
+                string strApp = h.MakeBuild("App");
+                string strClient = h.MakeBuild("Client");
                 Directory.CreateDirectory(h.In("Backup", "Client", Harness.ProductName));
 
                 h.Run("BackupApp.exe", strApp + " 1");
@@ -55,7 +55,7 @@ namespace Security.Tests
         {
             using (Harness h = new Harness("BackupAppDir"))
             {
-                string strRelease = h.MakeBuild(h.In("Builds"), "App");
+                string strRelease = h.MakeBuild("App");
                 File.WriteAllText(Path.Combine(h.AppDir, "BackupApp.ini"), "[BOOT]\nOther=1\n");
 
                 Assert.Contains("No Backup Path!", h.Run("BackupApp.exe", strRelease));

@@ -36,7 +36,7 @@ namespace Security.Tests
             CopyDir(BuiltDir(strProgramDir), AppDir);
         }
 
-        public static string BuiltDir(string strKey)
+        private static string BuiltDir(string strKey)
         {
             return typeof(Harness).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == strKey).Value;
         }
@@ -59,7 +59,7 @@ namespace Security.Tests
             return h;
         }
 
-        public static Process Start(string strExe, string strArgs, string strWorkDir)
+        private static Process Start(string strExe, string strArgs, string strWorkDir)
         {
             ProcessStartInfo info = new ProcessStartInfo(strExe, strArgs);
             info.WorkingDirectory = strWorkDir;
@@ -113,20 +113,19 @@ namespace Security.Tests
         }
 
         /// <summary>A crash archive holding a stand-in dump: one frame a line.</summary>
-        public string MakeArchive(string strCountry, string strName, string strFrames, int iAgeMinutes = 0)
+        public void MakeArchive(string strCountry, string strName, string strFrames, int iAgeMinutes = 0)
         {
             string strZip = Path.Combine(TodayDir(strCountry), strName);
             using (ZipArchive zip = ZipFile.Open(strZip, ZipArchiveMode.Create))
             using (StreamWriter sw = new StreamWriter(zip.CreateEntry("crash.dmp").Open()))
                 sw.Write(strFrames);
             File.SetLastWriteTime(strZip, DateTime.Now.AddMinutes(-iAgeMinutes));
-            return strZip;
         }
 
-        /// <summary>A Release folder of a build, holding exe and pdb (copies of this assembly) under a .sln folder.</summary>
-        public string MakeBuild(string strParent, string strExeName)
+        /// <summary>A Release folder of a build under Builds, holding exe and pdb (copies of this assembly) under a .sln folder.</summary>
+        public string MakeBuild(string strExeName)
         {
-            string strSln = Directory.CreateDirectory(Path.Combine(strParent, "Sol")).FullName;
+            string strSln = Directory.CreateDirectory(In("Builds", "Sol")).FullName;
             File.WriteAllText(Path.Combine(strSln, "Sol.sln"), "");
             return CopySelf(Path.Combine(strSln, strExeName, "bin", "Release"), strExeName);
         }

@@ -133,7 +133,7 @@ namespace SqlServer
             w.Bytes(new byte[] { 1, 0x74, 0x00, 0x00, 0x04, (byte)(name.Length / 2) });
             w.Bytes(name);
             w.Bytes(new byte[] { 15, 0, 0x07, 0xD0 });
-            w.Bytes(new byte[] { 0xE3, 8, 0, 7, 5, 0x09, 0x04, 0xD0, 0x00, 0x34, 0 }); // ENVCHANGE: the collation parameters take
+            w.Bytes(new byte[] { 0xE3, 8, 0, 7, 5, 0x09, 0x04, 0xD0, 0x00, 0x34, 0 }); // ENVCHANGE: the default collation, which the client writes string parameters with
             w.Done(0xFD, 0, 0);
             return w.ToArray();
         }
