@@ -57,15 +57,20 @@ namespace Security.Tests
                 h.MakeArchive("KR", "ra_0991234_" + Harness.ProductName + "_00AABBCCDDEE_261213093002.zip", KeyFrames);
                 h.MakeArchive("KR", ServerArchive(3, strName: "Short"), KeyFrames);
                 h.MakeArchive("KR", ServerArchive(4, strVersion: "9.9.9.9"), KeyFrames);
+                File.WriteAllText(Path.Combine(Directory.CreateDirectory(h.In("Builds", "Tools")).FullName, "Setup.exe"), "");
+                string strRelease = h.MakeBuild("GameServer");
+                Directory.Move(strRelease, Path.Combine(Path.GetDirectoryName(strRelease), "Debug"));
+                h.MakeArchive("KR", ServerArchive(5), KeyFrames);
 
                 h.RunRound();
 
                 string[] names = Directory.GetFiles(h.TodayDir("KR")).Select(Path.GetFileName).OrderBy(f => f).ToArray();
-                Assert.Equal(4, names.Length);
+                Assert.Equal(5, names.Length);
                 Assert.Matches(@"^Filter_\d{12}_ra_0991234_", names[0]);
-                Assert.Equal("Filter_NoSymbols_" + ServerArchive(3, strName: "Short"), names[1]);
-                Assert.Equal("Filter_NoSymbols_" + ServerArchive(4, strVersion: "9.9.9.9"), names[2]);
-                Assert.Matches(@"^Filter_Repeated_\d{12}_" + Regex.Escape(ServerArchive(1)) + "$", names[3]);
+                Assert.Equal("Filter_NoSymbols_" + ServerArchive(5), names[1]);
+                Assert.Equal("Filter_NoSymbols_" + ServerArchive(3, strName: "Short"), names[2]);
+                Assert.Equal("Filter_NoSymbols_" + ServerArchive(4, strVersion: "9.9.9.9"), names[3]);
+                Assert.Matches(@"^Filter_Repeated_\d{12}_" + Regex.Escape(ServerArchive(1)) + "$", names[4]);
                 Assert.Single(h.Query("SELECT [FileName] FROM [CrashDB].[dbo].[CrashLog]"));
             }
         }
@@ -77,7 +82,7 @@ namespace Security.Tests
             {
                 using (Harness h = Harness.AutoDumpAnalysis())
                 {
-                    h.MakeBuild(archive.Item1);
+                    File.Copy(Path.Combine(h.MakeBuild(archive.Item1), archive.Item1 + ".exe"), h.In("Builds", "Sol", "LoginServer.exe"));
                     h.MakeArchive("KR", archive.Item2, archive.Item1 + "!CGame::Run+0x2a [c:\\src\\game.cpp @ 7]\n");
 
                     h.RunRound();
@@ -86,6 +91,21 @@ namespace Security.Tests
                     var version = Assert.Single(h.Query("SELECT [ProductName], [SourcePath] FROM [CrashDB].[dbo].[CrashVersion]"));
                     Assert.Equal(new object[] { archive.Item2.Split('_')[2], h.In("Builds", "Sol") }, version);
                 }
+            }
+        }
+
+        [Fact]
+        public void Error_ArchiveRenamedAfterIt_AndLogged()
+        {
+            using (Harness h = Harness.AutoDumpAnalysis())
+            {
+                Directory.Delete(h.In("Backup"));
+                h.MakeArchive("KR", ServerArchive(1), KeyFrames);
+
+                h.RunRound();
+
+                Assert.Equal(new[] { "Search Binary Error_" + ServerArchive(1) }, Directory.GetFiles(h.TodayDir("KR")).Select(Path.GetFileName));
+                Assert.Contains("Search Binary Error", File.ReadAllText(h.In(DateTime.Now.ToString("yyyy"), DateTime.Now.ToString("MM-dd"), "AnalysisError.log")));
             }
         }
 

@@ -33,20 +33,24 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void Backup_ByProductName_SkipsNameAlreadyBackedUp()
+        public void Backup_ByProductName_SkipsNameAlreadyBackedUp_RedoesOneAFailedRunLeft()
         {
             using (Harness h = new Harness("BackupAppDir"))
             {
                 string strApp = h.MakeBuild("App");
                 string strClient = h.MakeBuild("Client");
-                Directory.CreateDirectory(h.In("Backup", "Client", Harness.ProductName));
+                Directory.CreateDirectory(h.In("Backup", "Client"));
+                File.WriteAllText(h.In("Backup", "Client", Harness.ProductName + ".zip"), "");
+                Directory.CreateDirectory(h.In("Backup", "App", Harness.ProductName));
+                File.WriteAllText(h.In("Backup", "App", Harness.ProductName, "App.exe"), "partial");
 
                 h.Run("BackupApp.exe", strApp + " 1");
                 h.Run("BackupApp.exe", strClient + " 1");
 
-                Assert.True(File.Exists(h.In("Backup", "App", Harness.ProductName + ".zip")));
-                Assert.False(File.Exists(h.In("Backup", "Client", Harness.ProductName + ".zip")));
-                Assert.Empty(Directory.GetFileSystemEntries(h.In("Backup", "Client", Harness.ProductName)));
+                using (ZipArchive zip = ZipFile.OpenRead(h.In("Backup", "App", Harness.ProductName + ".zip")))
+                    Assert.Equal(new FileInfo(Path.Combine(strApp, "App.exe")).Length, zip.GetEntry(Harness.ProductName + "/App.exe").Length);
+                Assert.False(Directory.Exists(h.In("Backup", "App", Harness.ProductName)));
+                Assert.Equal("", File.ReadAllText(h.In("Backup", "Client", Harness.ProductName + ".zip")));
             }
         }
 

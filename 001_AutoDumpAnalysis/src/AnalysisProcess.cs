@@ -213,7 +213,7 @@ namespace AutoDumpAnalysis
                 }
                 else if(!ex.Message.Contains("The process cannot access the file"))
                 {
-                    m_ZipFile.CopyTo(m_ZipFile.DirectoryName + "\\" + ex.Message + "_" + m_ZipFile.Name, true);
+                    m_ZipFile.CopyTo(m_ZipFile.DirectoryName + Path.DirectorySeparatorChar + string.Join("_", ex.Message.Split('\t')[0].Split(Path.GetInvalidFileNameChars())) + "_" + m_ZipFile.Name, true);
                     m_ZipFile.Delete();
                 }
 
@@ -256,7 +256,7 @@ namespace AutoDumpAnalysis
         /// <summary>
         /// 查找备份符号
         /// </summary>
-        private string SearchBinaryBackup()
+        private string SearchBinaryBackup(bool bStartBackup = true)
         {
             string strVersion = "";
             string strClient = "";
@@ -343,7 +343,7 @@ namespace AutoDumpAnalysis
                         Console.WriteLine("Search from {0}", SymbolsPath);
 
                         string strBackupPath = SearchBinary(SymbolsPath, strClient, strVersion);
-                        if (strBackupPath != "")
+                        if (strBackupPath != "" && bStartBackup)
                         {
                             string strBackupApp = AppDomain.CurrentDomain.BaseDirectory + "BackupApp.exe";
                             if (File.Exists(strBackupApp))
@@ -356,7 +356,7 @@ namespace AutoDumpAnalysis
                                 proc.Start();
                                 proc.WaitForExit();
                                 strLocalVers = null;
-                                return SearchBinaryBackup();
+                                return SearchBinaryBackup(false); // BackupApp runs once; a backup it did not leave is no symbols
                             }
                             else
                             {
@@ -404,7 +404,7 @@ namespace AutoDumpAnalysis
                             strResult = fver.ProductVersion;
                         }
 
-                        if (strResult.Equals(strFileKey))
+                        if (strFileKey.Equals(strResult) && Path.GetFileNameWithoutExtension(item) == strDirKey)
                         {
                             FileInfo fileinf = new FileInfo(item);
                             return fileinf.Directory.FullName;

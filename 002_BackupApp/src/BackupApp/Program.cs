@@ -55,26 +55,27 @@ namespace BackupApp
                         backupDir = m_BackupPath + Path.DirectorySeparatorChar + fileInfo.Name.Replace(".exe", "") + Path.DirectorySeparatorChar + strProdVer;
 
                     string strDestPath;
-                    // An existing folder for this name and version means it was already backed up;
-                    // it is skipped rather than overwritten.
-                    if (Directory.Exists(backupDir))
+                    // A zip for this name and version whose folder is gone (ZipDir deletes it only after
+                    // the zip is closed) means it was already backed up; it is skipped rather than
+                    // overwritten. A folder left by a failed run is backed up again.
+                    if (File.Exists(backupDir + ".zip") && !Directory.Exists(backupDir))
                         continue;
 
                     Directory.CreateDirectory(backupDir);
 
                     strDestPath = backupDir + Path.DirectorySeparatorChar + fileInfo.Name;
-                    fileInfo.CopyTo(strDestPath);
+                    fileInfo.CopyTo(strDestPath, true);
 
                     // Replace acts on every ".exe" in the path, not just the extension, so a
                     // folder name holding ".exe" changes too.
                     string srcPDB = fileInfo.FullName.Replace(".exe", ".pdb");
                     if(File.Exists(srcPDB))
-                        File.Copy(srcPDB, strDestPath.Replace(".exe", ".pdb"));
-                    FileStream fs = new FileStream(backupDir + Path.DirectorySeparatorChar + "Source Path.txt", FileMode.Create);
-                    StreamWriter sw = new StreamWriter(fs);
+                        File.Copy(srcPDB, strDestPath.Replace(".exe", ".pdb"), true);
                     // Walks upward from the output folder to the first parent holding a .sln file,
                     // so the backup records which solution built it.
                     DirectoryInfo slnDir = FindSlnDir(DirInfo);
+                    FileStream fs = new FileStream(backupDir + Path.DirectorySeparatorChar + "Source Path.txt", FileMode.Create);
+                    StreamWriter sw = new StreamWriter(fs);
                     sw.Write(slnDir.FullName);
                     sw.Close();
 

@@ -19,10 +19,10 @@ namespace ZipFunc
         {
             byte[] _data = new byte[4096]; // 4k 씩 loop
 
-            // The output file is created before anything else, so a failure further on leaves a
-            // partial or empty zip behind.
-            ZipOutputStream s = new ZipOutputStream(File.Create(OutPath));
+            // The source is opened first, so a missing source leaves no zip; the output is created
+            // next, so a failure further on leaves a partial zip behind.
             FileStream fs = File.OpenRead(FilePath);
+            ZipOutputStream s = new ZipOutputStream(File.Create(OutPath));
 
             try
             {
@@ -63,14 +63,13 @@ namespace ZipFunc
             // The archive sits beside the folder, e.g. "D:\bk\App\1.0" becomes
             // "D:\bk\App\1.0.zip".
             string OutPath = DirPath + ".zip";
-            ZipOutputStream s = new ZipOutputStream(File.Create(OutPath));
             DirectoryInfo dirInfo = new DirectoryInfo(DirPath);
-            // The zip file already exists by this point, so a missing folder leaves an empty file
-            // and an open stream.
+            // Checked before the zip file is created, so a missing folder leaves no file behind.
             if (dirInfo.Exists == false)
             {
                 return false;
             }
+            ZipOutputStream s = new ZipOutputStream(File.Create(OutPath));
             // Only top-level files are included; subfolders are not archived.
             foreach (FileInfo fileInfo in dirInfo.GetFiles())
             {
@@ -106,12 +105,12 @@ namespace ZipFunc
             byte[] _data = new byte[4096]; // 4k 씩 loop
 
             string OutPath = DirPath + ".zip";
-            ZipOutputStream s = new ZipOutputStream(File.Create(OutPath));
             DirectoryInfo dirInfo = new DirectoryInfo(DirPath);
             if (dirInfo.Exists == false)
             {
                 return false;
             }
+            ZipOutputStream s = new ZipOutputStream(File.Create(OutPath));
             foreach (FileInfo fileInfo in dirInfo.GetFiles())
             {
                 FileStream fs = fileInfo.OpenRead();
@@ -149,9 +148,8 @@ namespace ZipFunc
         /// <returns>decompression result</returns>
         public static bool UnZip(string SourcePath)
         {
-            // Extracts next to the archive; a path with no backslash gives -1 and makes Remove
-            // throw outside the try.
-            string tmp = SourcePath.Remove(SourcePath.LastIndexOf("\\"));
+            // Extracts next to the archive, a bare file name included.
+            string tmp = Path.GetDirectoryName(Path.GetFullPath(SourcePath));
 
             FastZip unzip = new FastZip();
             try
@@ -199,6 +197,7 @@ namespace ZipFunc
                 return false;
 
             ZipInputStream s = new ZipInputStream(File.OpenRead(SourcePath));
+            FileStream streamWriter = null;
             try
             {
                 ZipEntry theEntry;
@@ -228,7 +227,7 @@ namespace ZipFunc
                     // Entries for directories have an empty file name and create no file.
                     if (directoryName != String.Empty)
                     {
-                        FileStream streamWriter = File.Create(fileName);
+                        streamWriter = File.Create(fileName);
 
                         int size = 2048;
                         byte[] data = new byte[size];
@@ -252,7 +251,7 @@ namespace ZipFunc
                 }
                 s.Close();
             }
-            catch { return false; }
+            catch { if (streamWriter != null) streamWriter.Close(); s.Close(); return false; }
             return true;
         }
     }
