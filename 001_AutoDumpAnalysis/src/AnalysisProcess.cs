@@ -338,12 +338,12 @@ namespace AutoDumpAnalysis
 
                 foreach (string SymbolsPath in AnalysisClass.m_arrayBinarySource)
                 {
-                    if (Directory.Exists(SymbolsPath))
+                    if (bStartBackup && Directory.Exists(SymbolsPath))
                     {
                         Console.WriteLine("Search from {0}", SymbolsPath);
 
                         string strBackupPath = SearchBinary(SymbolsPath, strClient, strVersion);
-                        if (strBackupPath != "" && bStartBackup)
+                        if (strBackupPath != "")
                         {
                             string strBackupApp = AppDomain.CurrentDomain.BaseDirectory + "BackupApp.exe";
                             if (File.Exists(strBackupApp))
