@@ -78,14 +78,13 @@ namespace AutoDumpAnalysis
                     return;
                 }
 
-                bool bResult = false;
                 Console.WriteLine("Extract Dump Zip!");
                 if (!File.Exists(m_ZipFile.FullName))
                 {
                     Console.WriteLine("Zip Doesn't Exist!");
                     return;
                 }
-                bResult = ZipFunc.Zip.UnZipSubFile(m_ZipFile.FullName, m_strDumpDir, true);
+                bool bResult = ZipFunc.Zip.UnZipSubFile(m_ZipFile.FullName, m_strDumpDir, true);
                 if (!bResult)
                 {
                     WriteCrashLog(0, 1, "");
@@ -105,9 +104,8 @@ namespace AutoDumpAnalysis
 
                 if (m_strDumpFile != "")
                 {
-                    StructDumpResult Result = new StructDumpResult();
                     DumpAnalysis objDumpAnalysis = new DumpAnalysis(m_strDumpFile, strBinaryBackupPath);
-                    Result = objDumpAnalysis.DumpAnalysisFunc();
+                    StructDumpResult Result = objDumpAnalysis.DumpAnalysisFunc();
                     objDumpAnalysis = null;
                     m_bIsAnalyzed = true;
 
@@ -175,7 +173,6 @@ namespace AutoDumpAnalysis
 
                     }
 
-                    strCondition = "";
                     strCondition = string.Format("WHERE [HashCode] = {0} AND [ProductVersion] = '{1}' AND [ProductName] = '{2}'", HashCode_Last, SqlText(m_arraySplitZipName[1]), SqlText(m_arraySplitZipName[2]));
                     if (DBExistCount("[CrashVersion]", strCondition) == 0)
                     {
@@ -476,7 +473,7 @@ namespace AutoDumpAnalysis
                     using (FileStream fileStr = new FileStream(strResultPath_Log, FileMode.Create))
                     {
                         StreamWriter sw = new StreamWriter(fileStr);
-                        string strWrite = string.Format("Stack Trace:\r\n{0}\r\nFuncLine:\r\n{1}", Result.FuncName.ToString(), Result.FuncLine.ToString());
+                        string strWrite = string.Format("Stack Trace:\r\n{0}\r\nFuncLine:\r\n{1}", Result.FuncName, Result.FuncLine);
                         sw.Write(strWrite);
                         sw.Close();
                     }
@@ -531,11 +528,10 @@ namespace AutoDumpAnalysis
         {
             try
             {
-                DateTime FileProTime = DateTime.Now;
                 string strTmp = m_arraySplitZipName[4].Remove(m_arraySplitZipName[4].LastIndexOf("."));
                 string[] formats = { "yyMMddHHmmss" };
 
-                FileProTime = DateTime.ParseExact(strTmp, formats, null, System.Globalization.DateTimeStyles.AllowWhiteSpaces);
+                DateTime FileProTime = DateTime.ParseExact(strTmp, formats, null, System.Globalization.DateTimeStyles.AllowWhiteSpaces);
 
                 string strClientOrServer = "";
                 if (m_arraySplitZipName[0].ToLower().Equals("ra"))

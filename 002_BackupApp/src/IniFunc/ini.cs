@@ -69,7 +69,7 @@ namespace IniFunc
 
             //Convert the buffer value to a string
             string local = Marshal.PtrToStringAnsi(pReturnedString,
-                                                        (int)bytesReturned).ToString();
+                                                        bytesReturned);
 
             //Free the buffer
             System.Runtime.InteropServices.Marshal.FreeCoTaskMem(pReturnedString);
@@ -101,12 +101,7 @@ namespace IniFunc
         /// </summary>
         public int ReadInt(String Section, String Key, int iDef)
         {
-            StringBuilder temp = new StringBuilder(255);
-
-            // Section명과 Key명으로 찾은 Data값을 temp에 읽어온다.
-            int ret = GetPrivateProfileInt(Section, Key, iDef, strFilePath);
-
-            return ret;
+            return GetPrivateProfileInt(Section, Key, iDef, strFilePath);
         }
         // INI파일에 Key이름으로 Value값을 Write한다.
         public void Write(String Section, String Key, String Value)
