@@ -214,7 +214,7 @@ namespace AutoDumpAnalysis
     /// <summary>
     /// Orders by creation time, reading the file system on every comparison.
     /// </summary>
-    public class DirDateModifyCompare : IComparer<string>
+    public class DirCreationTimeCompare : IComparer<string>
     {
         public int Compare(string x, string y)
         {

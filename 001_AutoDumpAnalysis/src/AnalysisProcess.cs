@@ -305,17 +305,17 @@ namespace AutoDumpAnalysis
                 //查找已有symbols路径
                 foreach (string strSourcePath in Directory.GetDirectories(AnalysisClass.m_strBinaryPath))
                 {
-                    DirectoryInfo dice = new DirectoryInfo(strSourcePath);
-                    if (dice.Name.Equals(strClient))
+                    DirectoryInfo dirInfo = new DirectoryInfo(strSourcePath);
+                    if (dirInfo.Name.Equals(strClient))
                     {
-                        foreach (FileInfo fileinf in dice.GetFiles())
+                        foreach (FileInfo fileinf in dirInfo.GetFiles())
                         {
                             if (fileinf.Name.Contains(strVersion))
                             {
                                 ZipFunc.Zip.UnZip(fileinf.FullName, strLocalPath);
                                 strResult = strLocalPath + Path.DirectorySeparatorChar + fileinf.Name.Remove(fileinf.Name.LastIndexOf("."));
                                 strLocalVers = Directory.GetDirectories(strLocalPath);
-                                Array.Sort(strLocalVers, new DirDateModifyCompare());
+                                Array.Sort(strLocalVers, new DirCreationTimeCompare());
                                 Array.Reverse(strLocalVers);
 
                                 for (int i = strLocalVers.Length - 1; i >= 5; i--)

@@ -149,13 +149,13 @@ namespace ZipFunc
         public static bool UnZip(string SourcePath)
         {
             // Extracts next to the archive, a bare file name included.
-            string tmp = Path.GetDirectoryName(Path.GetFullPath(SourcePath));
+            string DestDir = Path.GetDirectoryName(Path.GetFullPath(SourcePath));
 
             FastZip unzip = new FastZip();
             try
             {
                 // An empty filter string extracts every entry.
-                unzip.ExtractZip(SourcePath, tmp, "");
+                unzip.ExtractZip(SourcePath, DestDir, "");
             }
             catch
             {
@@ -212,9 +212,9 @@ namespace ZipFunc
 
                     // Only the file name part is used, so entries from nested folders all land
                     // directly in DestDir and can collide.
-                    string directoryName = Path.GetFileName(theEntry.Name);
+                    string entryFileName = Path.GetFileName(theEntry.Name);
 
-                    string fileName = DestDir + Path.DirectorySeparatorChar + directoryName;
+                    string fileName = DestDir + Path.DirectorySeparatorChar + entryFileName;
 
                     // With overwrite off, existing files are skipped and their entry data is left
                     // unread; GetNextEntry moves past it.
@@ -225,7 +225,7 @@ namespace ZipFunc
 
 
                     // Entries for directories have an empty file name and create no file.
-                    if (directoryName != String.Empty)
+                    if (entryFileName != String.Empty)
                     {
                         streamWriter = File.Create(fileName);
 
